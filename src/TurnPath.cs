@@ -849,10 +849,12 @@ namespace NordaZo
 					}
 					i++;
 				}
+				if (linelist.Count == 0) break;
 				retlist.Add(curline);
 				curline = linelist.First();
 				linelist.RemoveAt(0);
 			}
+			retlist.Add(curline);
 			if(linelist.Count>0)
 				retlist.Add(linelist.First());
 			
