@@ -22,7 +22,7 @@ namespace NordaZo.Tests
 			Assert.Contains("Unknown command \"NEPOSTOJI\".", output);
 			Assert.Contains("\nnil\n", output);
 			Assert.Contains("\n-1\n", output);
-			Assert.Contains("10 Line owner=2 color=256 start=0,0,0 end=8,0,0", File.ReadAllText(path));
+			Assert.Contains("10 Line owner=2 start=0,0,0 end=8,0,0", File.ReadAllText(path));
 		}
 	}
 }

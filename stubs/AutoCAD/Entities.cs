@@ -27,7 +27,7 @@ namespace Autodesk.AutoCAD.DatabaseServices {
         internal override void Save(Fields f) {
             f.Set("owner", Owner.Handle.ToString("X"));
             if (_color.IsRgb) f.Set("rgb", string.Format("{0},{1},{2}", _color.ColorValue.R, _color.ColorValue.G, _color.ColorValue.B));
-            else f.Set("color", ColorIndex);
+            else if (ColorIndex != 256) f.Set("color", ColorIndex);
         }
         internal override void Load(Fields f, Database db) {
             if (f.Has("color")) ColorIndex = (int)f.Double("color");
