@@ -13,12 +13,10 @@ namespace Autodesk.AutoCAD.ApplicationServices {
     }
 
     public class Document {
-        internal Document(Database database, string name) {
+        internal Document(Database database) {
             Database = database;
-            Name = name;
             Editor = new Editor(this);
         }
-        public string Name { get; }
         public Database Database { get; }
         public Editor Editor { get; }
         public DocumentLock LockDocument() { return new DocumentLock(); }
@@ -43,7 +41,7 @@ namespace Autodesk.AutoCAD.ApplicationServices {
 namespace Autodesk.AutoCAD.ApplicationServices.Core {
     public static class Application {
         static readonly Dictionary<string, object> SystemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase) {
-            { "USERR1", 0.0 }, { "USERR2", 0.0 }, { "USERR3", 0.0 }, { "USERR4", 0.0 }, { "USERR5", 0.0 },
+            { "USERR5", 0.0 },
         };
 
         public static DocumentCollection DocumentManager { get; } = new DocumentCollection();

@@ -8,8 +8,8 @@ using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.GraphicsInterface;
 
 namespace Autodesk.AutoCAD.DatabaseServices {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
-    public enum DuplicateRecordCloning { Ignore = 1, Replace, MangleName }
+    public enum OpenMode { ForRead, ForWrite }
+    public enum DuplicateRecordCloning { Ignore = 1 }
     public enum DwgVersion { Current }
     public enum DxfCode { Text = 1 }
 

@@ -8,7 +8,7 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.Geometry;
 
 namespace Autodesk.AutoCAD.DatabaseServices {
-    public enum HatchPatternType { UserDefined, PreDefined, CustomDefined }
+    public enum HatchPatternType { PreDefined = 1 }
     public enum HatchLoopTypes { Default = 0 }
     public enum AttachmentPoint { MiddleCenter = 5 }
 

@@ -40,7 +40,7 @@ namespace AcadHost {
         /// <summary>Opens the drawing as the active document; a file that doesn't exist gives a new drawing.</summary>
         public static Document Open(string path) {
             Database db = File.Exists(path) ? DrawingFile.Read(path) : new Database(true, false);
-            Document doc = new Document(db, path);
+            Document doc = new Document(db);
             CoreApp.DocumentManager.MdiActiveDocument = doc;
             return doc;
         }

@@ -39,7 +39,7 @@ namespace Autodesk.AutoCAD.Colors {
 }
 
 namespace Autodesk.AutoCAD.GraphicsInterface {
-    public enum TransientDrawingMode { DirectShortTerm, DirectTopmost, Main, Highlight }
+    public enum TransientDrawingMode { DirectShortTerm }
 
     public class Drawable { }
 

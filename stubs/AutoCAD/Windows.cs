@@ -7,13 +7,12 @@ using System.Windows.Forms;
 
 namespace Autodesk.AutoCAD.Windows {
     [Flags]
-    public enum DockSides { None = 0, Left = 1, Right = 2, Top = 4, Bottom = 8 }
+    public enum DockSides { Left = 1, Right = 2 }
     public enum PaletteSetTitleBarLocation { Left, Right }
 
     public class PaletteSet {
         internal readonly List<string> Tabs = new List<string>();
-        public PaletteSet(string name) { Name = name; }
-        public string Name { get; }
+        public PaletteSet(string name) { }
         public bool Visible { get; set; }
         public System.Drawing.Size Size { get; set; }
         public PaletteSetTitleBarLocation TitleBarLocation { get; set; }

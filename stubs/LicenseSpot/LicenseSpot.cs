@@ -3,7 +3,7 @@
 using System;
 
 namespace LicenseSpot.Framework {
-    public enum GenuineResult { Genuine, NotGenuine, InternetError }
+    public enum GenuineResult { Genuine, NotGenuine }
 
     /// <summary>No licence file can be read here: every file loads as an empty licence.</summary>
     public class LicenseFile {
