@@ -121,6 +121,13 @@ namespace Autodesk.AutoCAD.EditorInput {
             return line == null ? null : line.Trim();
         }
 
+        /// <summary>Esc, Enter where allowed, or a keyword: sets the result's status.</summary>
+        static bool Answered(PromptOptions options, string line, PromptResult result) {
+            if (line == null) { result.Status = PromptStatus.Cancel; return true; }
+            if (line.Length == 0 && options.AllowNone) { result.Status = PromptStatus.None; return true; }
+            return Keyword(options, line, result);
+        }
+
         static bool Keyword<T>(PromptOptions options, string line, T result) where T : PromptResult {
             string keyword = options.Keywords.FirstOrDefault(k => string.Equals(k, line, StringComparison.OrdinalIgnoreCase));
             if (keyword == null) return false;
@@ -156,9 +163,7 @@ namespace Autodesk.AutoCAD.EditorInput {
             PromptEntityResult result = new PromptEntityResult();
             while (true) {
                 string line = Ask(options);
-                if (line == null) { result.Status = PromptStatus.Cancel; return result; }
-                if (line.Length == 0 && options.AllowNone) { result.Status = PromptStatus.None; return result; }
-                if (Keyword(options, line, result)) return result;
+                if (Answered(options, line, result)) return result;
                 DBObject obj = ByHandle(line);
                 if (!(obj is Entity)) { WriteMessage("\nNo object with handle \"" + line + "\"."); continue; }
                 if (options.Allowed.Count > 0 && !options.Allowed.Contains(obj.GetType())) { WriteMessage(options.RejectMessage); continue; }
@@ -171,9 +176,7 @@ namespace Autodesk.AutoCAD.EditorInput {
             PromptPointResult result = new PromptPointResult();
             while (true) {
                 string line = Ask(options);
-                if (line == null) { result.Status = PromptStatus.Cancel; return result; }
-                if (line.Length == 0 && options.AllowNone) { result.Status = PromptStatus.None; return result; }
-                if (Keyword(options, line, result)) return result;
+                if (Answered(options, line, result)) return result;
                 Point3d point;
                 if (!TryPoint(line, out point)) { WriteMessage("\nPoint or option keyword required."); continue; }
                 if (PointMonitor != null) {
@@ -200,10 +203,8 @@ namespace Autodesk.AutoCAD.EditorInput {
             PromptDoubleResult result = new PromptDoubleResult();
             while (true) {
                 string line = Ask(options, shown);
-                if (line == null) { result.Status = PromptStatus.Cancel; return result; }
-                if (line.Length == 0 && useDefault) { result.Value = defaultValue; return result; }
-                if (line.Length == 0 && options.AllowNone) { result.Status = PromptStatus.None; return result; }
-                if (Keyword(options, line, result)) return result;
+                if (line == "" && useDefault) { result.Value = defaultValue; return result; }
+                if (Answered(options, line, result)) return result;
                 double value;
                 Point3d point;
                 if (TryNumber(line, out value)) { result.Value = value; return result; }
