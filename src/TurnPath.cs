@@ -91,7 +91,7 @@ namespace NordaZo
         	// Largest change of wheel angle per step of _korak, in radians. It allows 2 · _maxGama
         	// over _fulllock at _speed. Example: lock 0.6109 rad (35°) at 2.7778 gives 2 · 0.5 ·
         	// 0.6109 / 6 / 2.7778 ≈ 0.0367 rad (≈ 2.1°) per step. _maxGama and _speed are read as
-        	// they stand at the call, so the call must follow ReadBlockdata.
+        	// they stand at the call, so the call must follow ReadBlockdata and the speed prompt.
         	_turntempo = 2.0 * _korak * _maxGama / _fulllock / _speed;
 		}
         
@@ -484,9 +484,6 @@ namespace NordaZo
 			///
 			ReadBlockdata(_blokovi[0], 0);
 
-			// Must follow ReadBlockdata, because _turntempo uses the lock just read.
-			InitData();
-
 			_angle = GetWheelsAngle(_blokovi[0]);
 			ed.WriteMessage("\nInicijalni ugao zakretanja volana α={0:F2}°", _angle * 180/Math.PI);
 
@@ -500,6 +497,10 @@ namespace NordaZo
 			if (pDRes.Status != PromptStatus.OK) _speed = 2.7777777777777777;
 			else _speed = pDRes.Value / 3.6;
 			#endregion VozBrz
+
+			// Must follow ReadBlockdata and the speed prompt, because _turntempo uses the lock
+			// just read and the speed just typed.
+			InitData();
 
 			/// učitavanje blokova i ugla ponovo za dalji tok				
 			ReadBlockdata(_blokovi[0], 0);
@@ -642,7 +643,6 @@ namespace NordaZo
             _history.Add(_blokovi.Cast<Entity>().ToList());
 
             ReadBlockdata(_blokovi[0], 0);
-            InitData();
 
             _angle = GetWheelsAngle(_blokovi[0]);
             ed.WriteMessage("\nInicijalni ugao zakretanja volana α={0:F2}°", _angle * 180 / Math.PI);
@@ -655,6 +655,8 @@ namespace NordaZo
 			if (pDRes.Status != PromptStatus.OK) _speed = 2.7777777777777777;
 			else _speed = pDRes.Value / 3.6;
 			#endregion VozBrz
+
+			InitData();
 
 			tempPts.Clear();
 
