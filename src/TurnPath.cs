@@ -245,7 +245,10 @@ namespace NordaZo
 			while (enRes.Status != PromptStatus.None)
             {
                 if (enRes.Status == PromptStatus.Cancel)
+                {
+                    docLock.Dispose();
                     return;
+                }
                 using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
                 {
                     BlockTableRecord btr = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
@@ -256,6 +259,11 @@ namespace NordaZo
                 enRes = ed.GetEntity(promptVehicle);
             }
 
+            if (_blokovi.Count == 0)
+            {
+                docLock.Dispose();
+                return;
+            }
             // This becomes _history[0]. ReadBlockdata reads the attributes from this list.
             _history.Add(_blokovi.Cast<Entity>().ToList());
 
@@ -446,7 +454,10 @@ namespace NordaZo
 			while (enRes.Status != PromptStatus.None)
             {
                 if (enRes.Status == PromptStatus.Cancel)
+                {
+                    docLock.Dispose();
                     return;
+                }
                 using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
                 {
                     BlockTableRecord btr = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
@@ -457,6 +468,11 @@ namespace NordaZo
                 enRes = ed.GetEntity(promptVehicle);
             }
 
+            if (_blokovi.Count == 0)
+            {
+                docLock.Dispose();
+                return;
+            }
             _history.Add(_blokovi.Cast<Entity>().ToList());
 
 			///#####################################################################################
@@ -469,7 +485,11 @@ namespace NordaZo
 			promptVehicle.AddAllowedClass(typeof(Polyline), true);
 			promptVehicle.AllowNone = true;
 			enRes = ed.GetEntity(promptVehicle);
-			if (enRes.Status != PromptStatus.OK) return;
+			if (enRes.Status != PromptStatus.OK)
+			{
+				docLock.Dispose();
+				return;
+			}
 
 			Polyline trajektorija;
 			using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -629,7 +649,10 @@ namespace NordaZo
 			while (enRes.Status != PromptStatus.None)
 			{
 				if (enRes.Status == PromptStatus.Cancel)
+				{
+					docLock.Dispose();
 					return;
+				}
 				using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
 				{
 					BlockTableRecord btr = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
@@ -640,6 +663,11 @@ namespace NordaZo
 				enRes = ed.GetEntity(promptVehicle);
 			}
 
+			if (_blokovi.Count == 0)
+			{
+				docLock.Dispose();
+				return;
+			}
             _history.Add(_blokovi.Cast<Entity>().ToList());
 
             ReadBlockdata(_blokovi[0], 0);
@@ -925,6 +953,8 @@ namespace NordaZo
             }
 
 			/// brišemo presekaste segmente putanja
+            // No point driven to leaves no track to join.
+            if (usedll.Count == 0) return;
             usedll = CheckLinelistForSelfIntersect(usedll);
 
             usedlr = CheckLinelistForSelfIntersect(usedlr);
@@ -1625,6 +1655,7 @@ namespace NordaZo
                 curAngle -= turn;
                 path.Add(target, curAngle);
 
+                pt = target;
                 CalculateNewPosition(db, _blokovi[0], ref pt, ref ori, curAngle, false, false, false, ref unuleva, ref spoleva, ref unudesna, ref spodesna, ref osa, ref leviTocak, ref desniTocak);
                 _bPoint = pt;
                 _ori = ori;
@@ -1979,8 +2010,8 @@ namespace NordaZo
 		#endregion DrawPreview
 
 		/// <summary>
-		/// Erases and disposes every stored transient. The collection itself is left as is, so
-		/// callers assign a new one before drawing again.
+		/// Erases and disposes every stored transient and drops the collection, so callers
+		/// assign a new one before drawing again.
 		/// </summary>
 		public static void ClearTransientGraphics()
         {
@@ -1995,6 +2026,7 @@ namespace NordaZo
                     graphic.Dispose();
                     graphic = null;
                 }
+                _transientgraphics = null;
             }
         }
 
@@ -2125,6 +2157,7 @@ namespace NordaZo
                     if (bt.Has(name))
                     {
                         doc.Editor.WriteMessage("\n\nBlok sa tim imenom već postoji!!!");
+                        docLock.Dispose();
                         return ObjectId.Null;
                     }
 

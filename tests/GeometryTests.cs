@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -89,6 +90,33 @@ namespace NordaZo.Tests
 			// A track that doesn't cross itself keeps all its lines, the one before the last too.
 			List<Line> straight = Enumerable.Range(0, 4).Select(i => new Line(P(i, 0), P(i + 1, 0))).ToList();
 			Assert.Equal(new double[] { 1, 2, 3, 4 }, TurnPath.CheckLinelistForSelfIntersect(straight).Select(l => l.EndPoint.X));
+		}
+
+		[Fact]
+		public void PolylinePathMovesTheVehicleToTheLastSample()
+		{
+			// The truck of examples/truck.txt facing -x, its front axle at 1.5,0, on a straight segment 11.5 long.
+			Document doc = Acad.Open(
+				"10 BlockTableRecord name=kamion\n20 BlockReference block=kamion position=0,0\n" +
+				"21 AttributeReference owner=20 tag=WHEELBASE text=4.5\n22 AttributeReference owner=20 tag=FIXAXLE text=6\n" +
+				"23 AttributeReference owner=20 tag=STEERINGLOCK text=35\n24 AttributeReference owner=20 tag=WIDTH text=2.5\n" +
+				"30 Polyline vertices=1.5,0;-10,0\n");
+			BlockReference truck = Acad.All<BlockReference>(doc).Single();
+			TurnPath tp = new TurnPath();
+			BindingFlags any = BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
+			// As POLYPATH readies the chain before its first segment.
+			TurnPath._blokovi.Clear();
+			TurnPath._blokovi.Add(truck);
+			typeof(TurnPath).GetField("_history", any).SetValue(null, new List<List<Entity>> { new List<Entity> { truck } });
+			typeof(TurnPath).GetMethod("ReadBlockdata", any).Invoke(tp, new object[] { truck, 0 });
+			typeof(TurnPath).GetMethod("InitData", any).Invoke(null, null);
+			TurnPath._angle = TurnPath.GetWheelsAngle(truck);
+			MethodInfo alongPath = typeof(TurnPath).GetMethods(any).Single(m => m.Name == "GetTurningPath" && m.GetParameters()[0].ParameterType == typeof(int));
+			alongPath.Invoke(tp, new object[] { 1, Acad.All<Polyline>(doc).Single(), true });
+
+			// Samples 1 apart from 1.5 to -9.5; the front axle ends on the last, the rear axle 4.5 behind it.
+			Assert.True(TurnPath._bPoint.DistanceTo(P(-9.5, 0)) < 1e-3, "front axle at " + TurnPath._bPoint);
+			Assert.True(TurnPath._ori.DistanceTo(P(-5, 0)) < 1e-3, "rear axle at " + TurnPath._ori);
 		}
 
 		[Fact]
