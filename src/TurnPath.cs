@@ -310,11 +310,10 @@ namespace NordaZo
 					ReadBlockdata(_blokovi[0], 0);
 
                     double radius;
-                    double teta;
                     double gama;
-                    // By parameter order, teta receives the steering angle and gama receives
-                    // radius2. tP is snapped onto the circle.
-                    Point3d? centar = GetRotateElements(ref tP, out radius, out teta, out gama);
+                    double radius2;
+                    // tP is snapped onto the circle.
+                    Point3d? centar = GetRotateElements(ref tP, out radius, out gama, out radius2);
                     Arc rotovi = Arc(centar.Value, radius, _bPoint, tP);
 
 					///#####################################################################################
@@ -1412,13 +1411,13 @@ namespace NordaZo
             _transientgraphics = new DBObjectCollection();
             Point3d tP = e.Context.ComputedPoint;
             double radius;
-            double teta;
             double gama;
+            double radius2;
             Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
 
 			ReadBlockdata(_blokovi[0], 0);
 
-			Point3d? centar = GetRotateElements(ref tP, out radius, out teta, out gama);
+			Point3d? centar = GetRotateElements(ref tP, out radius, out gama, out radius2);
             Arc rotovi = Arc(centar.Value, radius, _bPoint, tP);
 
 			// Longer arcs use coarser steps, which keeps one redraw at about 21 samples. An arc 40
