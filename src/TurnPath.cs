@@ -1188,8 +1188,8 @@ namespace NordaZo
                 BlockTableRecord btr = tr.GetObject(db.CurrentSpaceId, OpenMode.ForRead) as BlockTableRecord;
                 btr.UpgradeOpen();
                 Line osaInner = new Line(_bPoint, pt);	// Just to see inside wheel position
-                Line inter = new Line(_insidePt, inPt);
-                Line unutra = new Line(_outsidePt, pom);
+                Line innerTrack = new Line(_insidePt, inPt);
+                Line outerTrack = new Line(_outsidePt, pom);
                 Line outWheel = new Line(_outWheel, pom2);
                 outWheel.ColorIndex = 2;
                 Line inWheel = new Line(_inWheel, ori2);
@@ -1198,14 +1198,14 @@ namespace NordaZo
                 // In reverse, colours 18 and 88 take the place of 1 and 3.
                 int sgn = _forward ? 1 : -1;
 
-                inter.ColorIndex = _forward ? 1 : 18;
-                unutra.ColorIndex = _forward ? 3 : 88;
+                innerTrack.ColorIndex = _forward ? 1 : 18;
+                outerTrack.ColorIndex = _forward ? 3 : 88;
                 // The lists below treat 18 like 1 and 88 like 3. Which list a line joins therefore
                 // depends only on the LevoDesno result against sgn.
                 if (ELRILORUtility.ELRILORGeometry.LevoDesno(_ori, _bPoint, inters.Value) == sgn)
                 {
-                    inter.ColorIndex = _forward ? 3 : 88;
-                    unutra.ColorIndex = _forward ? 1 : 18;
+                    innerTrack.ColorIndex = _forward ? 3 : 88;
+                    outerTrack.ColorIndex = _forward ? 1 : 18;
                 }
 
                 if (outer)
@@ -1215,20 +1215,20 @@ namespace NordaZo
                 // between the first unit's outer edge and the last unit's inner edge.
                 if (inner)
                 {
-                    if (inter.ColorIndex == 1 || inter.ColorIndex == 18)
-                        unuleva.Add(inter);
+                    if (innerTrack.ColorIndex == 1 || innerTrack.ColorIndex == 18)
+                        unuleva.Add(innerTrack);
                     else
-                        unudesna.Add(inter);
+                        unudesna.Add(innerTrack);
                 }
 
                 if (outer)
                 {
-                    if (unutra.ColorIndex == 1 || unutra.ColorIndex == 18)
-                        spoleva.Add(unutra);
+                    if (outerTrack.ColorIndex == 1 || outerTrack.ColorIndex == 18)
+                        spoleva.Add(outerTrack);
                     else
-                        spodesna.Add(unutra);
+                        spodesna.Add(outerTrack);
 
-					if (unutra.ColorIndex == 1 || unutra.ColorIndex == 18)
+					if (outerTrack.ColorIndex == 1 || outerTrack.ColorIndex == 18)
 					{
 						leviTocak.Add(outWheel);
 						desniTocak.Add(inWheel);
@@ -1773,15 +1773,15 @@ namespace NordaZo
 				int sgn = _forward ? 1 : -1;
 				
 				/// putanja spoljašnjeg točka u destinacionoj tački
-                Line inter = new Line(_insidePt, ori);
-                Line unutra = new Line(_outsidePt, pt);
-                inter.ColorIndex = _forward ? 1 : 18;
-                unutra.ColorIndex = _forward ? 3 : 88;
+                Line innerTrack = new Line(_insidePt, ori);
+                Line outerTrack = new Line(_outsidePt, pt);
+                innerTrack.ColorIndex = _forward ? 1 : 18;
+                outerTrack.ColorIndex = _forward ? 3 : 88;
 
 				if (ELRILORUtility.ELRILORGeometry.LevoDesno(_ori, _bPoint, inters.Value) == sgn)
                 {
-                    inter.ColorIndex = _forward ? 3 : 88;	// Naopake na rikverc seticemo boje da bude ok
-					unutra.ColorIndex = _forward ? 1 : 18;
+                    innerTrack.ColorIndex = _forward ? 3 : 88;	// Naopake na rikverc seticemo boje da bude ok
+					outerTrack.ColorIndex = _forward ? 1 : 18;
 				}
 
                 if (outer)
@@ -1794,13 +1794,13 @@ namespace NordaZo
                 }
                 if (inner)
                 {
-                    _transientgraphics.Add(inter);
-                    tm.AddTransient(inter, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                    _transientgraphics.Add(innerTrack);
+                    tm.AddTransient(innerTrack, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
                 }
                 if (outer)
                 {
-                    _transientgraphics.Add(unutra);
-                    tm.AddTransient(unutra, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                    _transientgraphics.Add(outerTrack);
+                    tm.AddTransient(outerTrack, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
                 }
 
                 using (Transaction tr = db.TransactionManager.StartOpenCloseTransaction())
@@ -1937,35 +1937,35 @@ namespace NordaZo
 			int sgn = _forward ? 1 : -1;
 
             /// putanja spoljašnjeg točka u destinacionoj tački
-            Line pomU = new Line(_insidePt, pom);
-            Line pomV = new Line(_outsidePt, pom2);
-            pomU.ColorIndex = _forward ? 1 : 18;
-            pomV.ColorIndex = _forward ? 3 : 88;
-            Line pomW = new Line(_inWheel, ori2);
-            pomW.ColorIndex = 2;
-            Line pomX = new Line(_outWheel, pom2);
-            pomX.ColorIndex = 2;
+            Line innerTrack = new Line(_insidePt, pom);
+            Line outerTrack = new Line(_outsidePt, pom2);
+            innerTrack.ColorIndex = _forward ? 1 : 18;
+            outerTrack.ColorIndex = _forward ? 3 : 88;
+            Line inWheel = new Line(_inWheel, ori2);
+            inWheel.ColorIndex = 2;
+            Line outWheel = new Line(_outWheel, pom2);
+            outWheel.ColorIndex = 2;
 
             if (ELRILORUtility.ELRILORGeometry.LevoDesno(_ori, _bPoint, inters.Value) == sgn)
 			{
-				pomU.ColorIndex = _forward ? 3 : 88;	// Naopake na rikverc seticemo boje da bude ok
-				pomV.ColorIndex = _forward ? 1 : 18;
+				innerTrack.ColorIndex = _forward ? 3 : 88;	// Naopake na rikverc seticemo boje da bude ok
+				outerTrack.ColorIndex = _forward ? 1 : 18;
 			}
 
             if (inner)
             {
-                _transientgraphics.Add(pomU);
-                tm.AddTransient(pomU, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                _transientgraphics.Add(innerTrack);
+                tm.AddTransient(innerTrack, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
             }
             if (outer)
             {
-                _transientgraphics.Add(pomV);
-                tm.AddTransient(pomV, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                _transientgraphics.Add(outerTrack);
+                tm.AddTransient(outerTrack, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
 
-                _transientgraphics.Add(pomX);
-                tm.AddTransient(pomX, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
-                _transientgraphics.Add(pomW);
-                tm.AddTransient(pomW, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                _transientgraphics.Add(outWheel);
+                tm.AddTransient(outWheel, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
+                _transientgraphics.Add(inWheel);
+                tm.AddTransient(inWheel, TransientDrawingMode.DirectShortTerm, 128, new IntegerCollection());
 
             }
 
