@@ -314,7 +314,7 @@ namespace NordaZo
                     double radius2;
                     // tP is snapped onto the circle.
                     Point3d? centar = GetRotateElements(ref tP, out radius, out gama, out radius2);
-                    Arc rotovi = Arc(centar.Value, radius, _bPoint, tP);
+                    Arc luk = Arc(centar.Value, radius, _bPoint, tP);
 
 					///#####################################################################################
 					///	Generisanje tačaka po kojima se kreući vozila crta putanja
@@ -322,16 +322,16 @@ namespace NordaZo
 					double tol = 0.25;		// dužina jednog koraka u iteraciji
                     // Example: an arc 1.1 long gives samples at 0, 0.25, 0.5, 0.75 and 1.0, plus
                     // the end at 1.1. An arc of zero length gives only its end point.
-                    double te = rotovi.GetDistAtPoint(rotovi.EndPoint);
+                    double te = luk.GetDistAtPoint(luk.EndPoint);
                     List<Point3d> ptlist = new List<Point3d>();
                     double si = 0;
                     while (si < te)
                     {
-                        ptlist.Add(rotovi.GetPointAtDist(si));
+                        ptlist.Add(luk.GetPointAtDist(si));
                         si += tol;
                     }
                     if (si - tol < te)
-                        ptlist.Add(rotovi.GetPointAtDist(te));
+                        ptlist.Add(luk.GetPointAtDist(te));
 
                     // The arc runs counter-clockwise, so the samples may begin at tP. They are
                     // reversed so that the chain moves towards tP, which lies on the arc after the
@@ -1076,19 +1076,19 @@ namespace NordaZo
 		{
             Document doc = Application.DocumentManager.MdiActiveDocument;
 
-            var napuv = _history.Count;
+            var historyCount = _history.Count;
 
             // delete previously built blocks
             using (Transaction tr = doc.Database.TransactionManager.StartOpenCloseTransaction())
             {
                 BlockTableRecord btr = tr.GetObject(doc.Database.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
-                foreach (var entStep in _history.ElementAt(napuv - 1))
+                foreach (var entStep in _history.ElementAt(historyCount - 1))
                 {
                     Entity entToErase = tr.GetObject(entStep.ObjectId, OpenMode.ForWrite) as Entity;
                     entToErase.Erase();
                 }
 
-                foreach (var entStep in _history.ElementAt(napuv - 2))
+                foreach (var entStep in _history.ElementAt(historyCount - 2))
                 {
                     Entity entToErase = tr.GetObject(entStep.ObjectId, OpenMode.ForWrite) as Entity;
                     entToErase.Erase();
@@ -1097,15 +1097,16 @@ namespace NordaZo
                 tr.Commit();
             }
 
-            // The last entry is removed first so that napuv − 2 still points at the track list.
-            _history.RemoveAt(napuv - 1);   // uklanjamo poslednji element - samu ovu listu jer više nije aktuelna
-            _history.RemoveAt(napuv - 2);
+            // The last entry is removed first so that historyCount − 2 still points at the track
+            // list.
+            _history.RemoveAt(historyCount - 1);   // uklanjamo poslednji element - samu ovu listu jer više nije aktuelna
+            _history.RemoveAt(historyCount - 2);
 
 
             _blokovi.Clear();
-            // After both removals, napuv − 3 is the newest remaining entry, and that entry is a
-            // block list.
-            _blokovi.AddRange(_history.ElementAt(napuv - 3).Cast<BlockReference>());
+            // After both removals, historyCount − 3 is the newest remaining entry, and that entry
+            // is a block list.
+            _blokovi.AddRange(_history.ElementAt(historyCount - 3).Cast<BlockReference>());
         }
 
         #region TurningCalculations
@@ -1418,21 +1419,21 @@ namespace NordaZo
 			ReadBlockdata(_blokovi[0], 0);
 
 			Point3d? centar = GetRotateElements(ref tP, out radius, out gama, out radius2);
-            Arc rotovi = Arc(centar.Value, radius, _bPoint, tP);
+            Arc luk = Arc(centar.Value, radius, _bPoint, tP);
 
 			// Longer arcs use coarser steps, which keeps one redraw at about 21 samples. An arc 40
 			// long steps by 2, giving 20 samples plus the end.
-			double tol = Math.Max(0.25, rotovi.Length / 20);		// dužina jednog koraka u iteraciji
-			double te = rotovi.GetDistAtPoint(rotovi.EndPoint);
+			double tol = Math.Max(0.25, luk.Length / 20);		// dužina jednog koraka u iteraciji
+			double te = luk.GetDistAtPoint(luk.EndPoint);
             List<Point3d> ptlist = new List<Point3d>();
             double si = 0;
             while (si < te)
             {
-                ptlist.Add(rotovi.GetPointAtDist(si));
+                ptlist.Add(luk.GetPointAtDist(si));
                 si += tol;
             }
             if (si - tol < te)
-                ptlist.Add(rotovi.GetPointAtDist(te));
+                ptlist.Add(luk.GetPointAtDist(te));
 
             try
             {
@@ -2079,7 +2080,7 @@ namespace NordaZo
 					BlockReference lastBlock = (BlockReference)tr.GetObject(prevId, OpenMode.ForRead);
 					lastBlockName = lastBlock.Name;
 					
-					BlockTableRecord bppl = (BlockTableRecord)tr.GetObject(bt[lastBlock.Name], OpenMode.ForWrite);
+					BlockTableRecord vehicleDef = (BlockTableRecord)tr.GetObject(bt[lastBlock.Name], OpenMode.ForWrite);
 					// Marks the base point in the previous unit's definition. The copy in the
 					// current space is erased once it has been cloned.
 					Circle c = new Circle(basePt, Vector3d.ZAxis, 0.15);
@@ -2323,10 +2324,10 @@ namespace NordaZo
                 BlockReference myblk = (BlockReference)tr.GetObject(id, OpenMode.ForRead);
                 // smestiti tekuci broj u novi naziv bloka tako da ga poslednji for loop uzme evaluira kako treba i nece se dublirati prvi proverom u if-u
                 string myblkname = (char.IsDigit(myblk.Name.Last()))? myblk.Name.Substring(0, myblk.Name.Length - 1) : myblk.Name;
-                BlockTableRecord bppl = (BlockTableRecord)tr.GetObject(bt[myblkname], OpenMode.ForWrite);               
+                BlockTableRecord vehicleDef = (BlockTableRecord)tr.GetObject(bt[myblkname], OpenMode.ForWrite);               
                 ObjectIdCollection veh = new ObjectIdCollection();
 
-                foreach (ObjectId elem in bppl)
+                foreach (ObjectId elem in vehicleDef)
                 {
                     veh.Add(elem);
                 }
@@ -2334,7 +2335,7 @@ namespace NordaZo
                 {
                 	// hajde da ne menja naziv na novom bloku
                     string blockName = (char.IsDigit(myblk.Name.Last()))? myblkname + 1.ToString() : myblk.Name;
-                    doc.Database.Wblock(database, veh, bppl.Origin, DuplicateRecordCloning.Ignore);
+                    doc.Database.Wblock(database, veh, vehicleDef.Origin, DuplicateRecordCloning.Ignore);
 					// Prvo savanje na RegPath tj na fixed AP
                     string blockPath = filePath + blockName + ".dwg";
                     database.SaveAs(blockPath, DwgVersion.Current);
@@ -2346,16 +2347,16 @@ namespace NordaZo
                 // missing one throws from the block table indexer.
                 for (int j = 2; j <= i; j++)
                 {
-                    bppl = (BlockTableRecord)tr.GetObject(bt[myblkname + j.ToString()], OpenMode.ForWrite);
+                    vehicleDef = (BlockTableRecord)tr.GetObject(bt[myblkname + j.ToString()], OpenMode.ForWrite);
                     veh = new ObjectIdCollection();
 
-                    foreach (ObjectId elem in bppl)
+                    foreach (ObjectId elem in vehicleDef)
                     {
                         veh.Add(elem);
                     }
                     using (Database database = new Database(true, false))
                     {
-                        doc.Database.Wblock(database, veh, bppl.Origin, DuplicateRecordCloning.Ignore);
+                        doc.Database.Wblock(database, veh, vehicleDef.Origin, DuplicateRecordCloning.Ignore);
                         string blockPath = filePath + myblkname + j.ToString() + ".dwg";
                         database.SaveAs(blockPath, DwgVersion.Current);
                         Application.DocumentManager.MdiActiveDocument = doc;
