@@ -30,7 +30,7 @@ namespace NordaZo
 		{
 		}
 
-		public static Plane horplane = new Plane(0, 0, 1, 0);
+		public static Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
 		static double _vehicleSpeed = 0;
 		/// <summary>
 		/// This holds the entries described at UndoVehiclePathPoint. It is static and shared by all
@@ -105,7 +105,6 @@ namespace NordaZo
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             Editor ed = doc.Editor;
-            Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
 
             _bPoint = blok.Position;
             _blockname = blok.Name;
@@ -998,7 +997,6 @@ namespace NordaZo
                 {
                     BlockTableRecord btr = tr.GetObject(db.CurrentSpaceId, OpenMode.ForWrite) as BlockTableRecord;
 
-                    Plane plane = new Plane(0, 0, 1, 0);
                     // The outer vertices go in order and the inner ones backwards. The border
                     // therefore runs out along one track and back along the other, then closes
                     // into a ring.
@@ -1006,11 +1004,11 @@ namespace NordaZo
                     int n = 0;
                     for (; n < outer.NumberOfVertices; n++)
                     {
-                        border.AddVertexAt(n, outer.GetPoint3dAt(n).Convert2d(plane), 0, 0, 0);
+                        border.AddVertexAt(n, outer.GetPoint3dAt(n).Convert2d(horplane), 0, 0, 0);
                     }
                     for (int i = inner.NumberOfVertices - 1; i >= 0; i--)
                     {
-                        border.AddVertexAt(n, inner.GetPoint3dAt(i).Convert2d(plane), 0, 0, 0);
+                        border.AddVertexAt(n, inner.GetPoint3dAt(i).Convert2d(horplane), 0, 0, 0);
                         n++;
                     }
                     border.ColorIndex = 7;
@@ -1379,7 +1377,7 @@ namespace NordaZo
 				p1 = p2;
 				p2 = pom;
 			}
-			return new Arc(center, radius, center.GetVectorTo(p1).AngleOnPlane(new Plane(0, 0, 1, 0)), center.GetVectorTo(p2).AngleOnPlane(new Plane(0, 0, 1, 0)));
+			return new Arc(center, radius, center.GetVectorTo(p1).AngleOnPlane(horplane), center.GetVectorTo(p2).AngleOnPlane(horplane));
 		}
 
         [CommandMethod("TURNDLG")]
@@ -1414,7 +1412,6 @@ namespace NordaZo
             double radius;
             double gama;
             double radius2;
-            Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
 
 			ReadBlockdata(_blokovi[0], 0);
 
@@ -1681,7 +1678,6 @@ namespace NordaZo
         /// <returns></returns>
         private BlockReference PreviewTurnPaths(Point3d pt, PointMonitorEventArgs e, bool outer, bool inner, bool blok)
         {
-            Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
             BlockReference result = null;
             Entity blkres = null;
             Document doc = Application.DocumentManager.MdiActiveDocument;
@@ -1863,7 +1859,6 @@ namespace NordaZo
         /// <returns></returns>
         private BlockReference PreviewTurnPaths(Point3d pt, double angle, PointMonitorEventArgs e, bool outer, bool inner, bool blok)
         {
-			Plane horplane = new Plane(0, 0, 1, 0);		// horizontalna ravan
             BlockReference result = null;
             Entity blkres = null;
             Document doc = Application.DocumentManager.MdiActiveDocument;
