@@ -104,7 +104,6 @@ namespace NordaZo
         {
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
-            Editor ed = doc.Editor;
 
             _bPoint = blok.Position;
             _blockname = blok.Name;
@@ -114,7 +113,6 @@ namespace NordaZo
             // blok supplies only position, name, definition and rotation. _history[0] must already
             // hold the picked chain.
             AttributeCollection ac = ((BlockReference)_history[0][part]).AttributeCollection;
-			int i = 0;
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
@@ -139,7 +137,6 @@ namespace NordaZo
                             _width = Double.Parse(ar.TextString);
                             break;
                     }
-                    i++;
                 }
                 tr.Commit();
             }
@@ -198,12 +195,10 @@ namespace NordaZo
                 _ps.SetSize(new System.Drawing.Size(400, 700));
                 _ps.TitleBarLocation = PaletteSetTitleBarLocation.Left;
 				_ps.DockEnabled = DockSides.Left | DockSides.Right;
-				string tabName = "Komande";
 				ControlCenter cc = new ControlCenter();
-				_ps.AddVisual(tabName, cc);
-				tabName = "Podešavanja";
+				_ps.AddVisual("Komande", cc);
 				SettingsProVoz settingProVoz = new SettingsProVoz();
-				_ps.AddVisual(tabName, settingProVoz);
+				_ps.AddVisual("Podešavanja", settingProVoz);
 				ElementHost host = new ElementHost();
 				host.Dock = DockStyle.None;
 			}
@@ -397,12 +392,12 @@ namespace NordaZo
 
 
                     if (SettingsProVoz._Osa) DrawPaths(db, osa, 9);
-                    Polyline unuL = DrawPaths(db, unuleva, 1);
-                    Polyline spoL = DrawPaths(db, spoleva, 1);
-                    unuL = DrawPaths(db, unudesna, 3);
-                    spoL = DrawPaths(db, spodesna, 3);
-                    Polyline unuD = DrawPaths(db, leviTocak, 2);
-                    Polyline spoD = DrawPaths(db, desniTocak, 2);
+                    DrawPaths(db, unuleva, 1);
+                    DrawPaths(db, spoleva, 1);
+                    DrawPaths(db, unudesna, 3);
+                    DrawPaths(db, spodesna, 3);
+                    DrawPaths(db, leviTocak, 2);
+                    DrawPaths(db, desniTocak, 2);
 
 					// Tracks go in first, then blocks, which is the pairing UndoVehiclePathPoint
 					// relies on.
@@ -416,8 +411,7 @@ namespace NordaZo
 			ed.PointMonitor -= new PointMonitorEventHandler(ed_PointMonitor);
 			ClearTransientGraphics();
 
-			bool areaHatch = SettingsProVoz._hatch;
-			MarkTurnPathArea(areaHatch);
+			MarkTurnPathArea(SettingsProVoz._hatch);
 
 			_history.Clear();
 			docLock.Dispose();
@@ -583,26 +577,25 @@ namespace NordaZo
 				}
 
                 if (SettingsProVoz._Osa) DrawPaths(db, osa, 9);
-                Polyline unuL, spoL;
                 // Which list gets colour 1 and which gets colour 3 depends on the sign of the
                 // wheel angle left by GetTurningPath. MarkTurnPathArea sorts by those colours.
                 if (_angle < 0)
                 {
-                    unuL = DrawPaths(db, unuleva, 1);
-                    spoL = DrawPaths(db, spoleva, 1);
-                    unuL = DrawPaths(db, spodesna, 3);
-                    spoL = DrawPaths(db, unudesna, 3);
+                    DrawPaths(db, unuleva, 1);
+                    DrawPaths(db, spoleva, 1);
+                    DrawPaths(db, spodesna, 3);
+                    DrawPaths(db, unudesna, 3);
                 }
                 else
                 {
-                    unuL = DrawPaths(db, spoleva, 1);
-                    spoL = DrawPaths(db, unuleva, 1);
-                    unuL = DrawPaths(db, unudesna, 3);
-                    spoL = DrawPaths(db, spodesna, 3);
+                    DrawPaths(db, spoleva, 1);
+                    DrawPaths(db, unuleva, 1);
+                    DrawPaths(db, unudesna, 3);
+                    DrawPaths(db, spodesna, 3);
                 }
 
-                Polyline unuD = DrawPaths(db, leviTocak, 2);
-				Polyline spoD = DrawPaths(db, desniTocak, 2);
+                DrawPaths(db, leviTocak, 2);
+				DrawPaths(db, desniTocak, 2);
 
 				_history.Add(_tragovi.ToList());
 				_history.Add(_blokovi.Cast<Entity>().ToList());
@@ -611,8 +604,7 @@ namespace NordaZo
 
 			ClearTransientGraphics();
 
-			bool areaHatch = SettingsProVoz._hatch;
-			MarkTurnPathArea(areaHatch);
+			MarkTurnPathArea(SettingsProVoz._hatch);
 
 			_history.Clear();
 			docLock.Dispose();
@@ -715,8 +707,7 @@ namespace NordaZo
 				}
 				else
 				{
-					Point3d tP = pPtRes.Value;
-					Point3d targetPoint = tP;
+					Point3d targetPoint = pPtRes.Value;
 					
 					ReadBlockdata(_blokovi[0], 0);
 					_angle = GetWheelsAngle(_blokovi[0]);
@@ -775,23 +766,22 @@ namespace NordaZo
 					}
 
 					if (SettingsProVoz._Osa) DrawPaths(db, osa, 9);
-                    Polyline unuL, spoL;
                     if (_angle < 0)
                     {
-						unuL = DrawPaths(db, unuleva, 1);
-						spoL = DrawPaths(db, spoleva, 1);
-						unuL = DrawPaths(db, spodesna, 3);
-						spoL = DrawPaths(db, unudesna, 3);
+						DrawPaths(db, unuleva, 1);
+						DrawPaths(db, spoleva, 1);
+						DrawPaths(db, spodesna, 3);
+						DrawPaths(db, unudesna, 3);
 					}
 					else
 					{
-						unuL = DrawPaths(db, spoleva, 1);
-						spoL = DrawPaths(db, unuleva, 1);
-						unuL = DrawPaths(db, unudesna, 3);
-						spoL = DrawPaths(db, spodesna, 3);
+						DrawPaths(db, spoleva, 1);
+						DrawPaths(db, unuleva, 1);
+						DrawPaths(db, unudesna, 3);
+						DrawPaths(db, spodesna, 3);
 					}
-					Polyline spoD = DrawPaths(db, leviTocak, 2);
-					Polyline unuD = DrawPaths(db, desniTocak, 2);
+					DrawPaths(db, leviTocak, 2);
+					DrawPaths(db, desniTocak, 2);
                     #endregion PTLIST
 
                     _history.Add(_tragovi.ToList());
@@ -804,8 +794,7 @@ namespace NordaZo
 			ed.PointMonitor -= new PointMonitorEventHandler(ed_PointMonitorSpeed);
 			ClearTransientGraphics();
 
-			bool areaHatch = SettingsProVoz._hatch;
-			MarkTurnPathArea(areaHatch);
+			MarkTurnPathArea(SettingsProVoz._hatch);
 
 			_history.Clear();
 			docLock.Dispose();
@@ -1259,8 +1248,7 @@ namespace NordaZo
                     int i = 0;
                     foreach (ObjectId id in btr1)
                     {
-                        DBObject del = tr.GetObject(id, OpenMode.ForRead);
-                        AttributeDefinition ad = del as AttributeDefinition;
+                        AttributeDefinition ad = tr.GetObject(id, OpenMode.ForRead) as AttributeDefinition;
 
                         if (ad != null && !ad.Constant)
                         {
@@ -1401,7 +1389,7 @@ namespace NordaZo
 		/// </summary>
 		private void ed_PointMonitor(object sender, PointMonitorEventArgs e)
         {
-            if ((Editor)sender == null) return;
+            if (sender == null) return;
             if (e.Context.History == PointHistoryBits.LastPoint) return;
             if (e.Context.History == PointHistoryBits.ObjectSnapped) return; // Ignore object snapped points
             if (!e.Context.PointComputed) return; // If no point computed, return 
@@ -1482,7 +1470,7 @@ namespace NordaZo
         
         private void ed_PointMonitorSpeed(object sender, PointMonitorEventArgs e)
         {
-            if ((Editor)sender == null) return;
+            if (sender == null) return;
             if (e.Context.History == PointHistoryBits.LastPoint) return;
             if (e.Context.History == PointHistoryBits.ObjectSnapped) return; // Ignore object snapped points
             if (!e.Context.PointComputed) return; // If no point computed, return 
@@ -1502,7 +1490,6 @@ namespace NordaZo
 			foreach (KeyValuePair<Point3d, double> element in ptlist)
 			{
 				Point3d pom = element.Key;
-				Point3d pom1 = element.Key;
 				double angle = element.Value;
 
 				for (int i = 0; i < _blokovi.Count; i++)
@@ -1510,7 +1497,7 @@ namespace NordaZo
 					BlockReference bl = _blokovi[i];
 
 					ReadBlockdata(bl, i);
-					if (pom1 != ptlist.First().Key)
+					if (element.Key != ptlist.First().Key)
 					{
 						_bPoint = tempPts[2 * i];
 						_ori = tempPts[2 * i + 1];
@@ -1522,7 +1509,7 @@ namespace NordaZo
 					if (i == _blokovi.Count - 1) lastBlock = true;
 
 					BlockReference newBlock;
-					if (pom1 != ptlist.Last().Key)
+					if (element.Key != ptlist.Last().Key)
 						newBlock = PreviewTurnPaths(pom, angle, e, firstPass, lastBlock, false);
 					else
 						newBlock = PreviewTurnPaths(pom, angle, e, firstPass, lastBlock, true);
@@ -1678,8 +1665,7 @@ namespace NordaZo
         /// <returns></returns>
         private BlockReference PreviewTurnPaths(Point3d pt, PointMonitorEventArgs e, bool outer, bool inner, bool blok)
         {
-            BlockReference result = null;
-            Entity blkres = null;
+            BlockReference blkres = null;
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
 
@@ -1815,11 +1801,9 @@ namespace NordaZo
                     {
                         foreach (ObjectId id in btr1)
                         {
-                            DBObject del = tr.GetObject(id, OpenMode.ForRead);
-                            Entity en = del as Entity;
-                            Type t = en.GetType();
+                            Entity en = tr.GetObject(id, OpenMode.ForRead) as Entity;
 
-                            if (t != typeof(AttributeDefinition))
+                            if (en.GetType() != typeof(AttributeDefinition))
                             {
                                 Entity blkEnt = en.GetTransformedCopy(tB.BlockTransform);
                                 _transientgraphics.Add(blkEnt);
@@ -1835,8 +1819,6 @@ namespace NordaZo
                     tempPts.Add(ELRILORUtility.ELRILORGeometry.polarP3d(pt, tB.Rotation, _wheelbase));
 
                     blkres = tB;
-
-                    short sign = ELRILORUtility.ELRILORGeometry.LevoDesno(pt, ori, inters.Value);
                 }
 
             }
@@ -1845,7 +1827,7 @@ namespace NordaZo
                 blkres = null;
             }
 
-            return blkres as BlockReference;
+            return blkres;
         }
         /// <summary>
         /// Ostatak iscrtavanja kroz iteraciju
@@ -1859,8 +1841,7 @@ namespace NordaZo
         /// <returns></returns>
         private BlockReference PreviewTurnPaths(Point3d pt, double angle, PointMonitorEventArgs e, bool outer, bool inner, bool blok)
         {
-            BlockReference result = null;
-            Entity blkres = null;
+            BlockReference blkres = null;
             Document doc = Application.DocumentManager.MdiActiveDocument;
             Database db = doc.Database;
             
@@ -1927,8 +1908,6 @@ namespace NordaZo
             }
             var tm = TransientManager.CurrentTransientManager;
 
-			Line linUN = new Line(_bPoint, pt);     // Just to see inside wheel position
-
 			/// ovde se odlučuje koji smer da se iscrtava rikverc ili ne
 			int sgn = _forward ? 1 : -1;
 
@@ -1978,11 +1957,9 @@ namespace NordaZo
                 {
                     foreach (ObjectId id in btr1)
                     {
-                        DBObject del = tr.GetObject(id, OpenMode.ForRead);
-                        Entity en = del as Entity;
-                        Type t = en.GetType();
+                        Entity en = tr.GetObject(id, OpenMode.ForRead) as Entity;
 
-                        if (t != typeof(AttributeDefinition))
+                        if (en.GetType() != typeof(AttributeDefinition))
                         {
                             Entity blkEnt = en.GetTransformedCopy(tB.BlockTransform);
                             _transientgraphics.Add(blkEnt);
@@ -1999,7 +1976,7 @@ namespace NordaZo
 
             }
 
-            return blkres as BlockReference;
+            return blkres;
         }
 
 		#endregion DrawPreview
@@ -2019,7 +1996,6 @@ namespace NordaZo
                     DBObject graphic = _transientgraphics[i];
                     tm.EraseTransient(graphic, intCol);
                     graphic.Dispose();
-                    graphic = null;
                 }
                 _transientgraphics = null;
             }
@@ -2223,15 +2199,14 @@ namespace NordaZo
                     tr.AddNewlyCreatedDBObject(ad, true);
                     allobjids.Add(id);
 
-                    ObjectIdCollection ids = allobjids;
                     IdMapping map = new IdMapping();
-                    doc.Database.DeepCloneObjects(ids, btrId, map, false);
+                    doc.Database.DeepCloneObjects(allobjids, btrId, map, false);
 
                     /// foreach iteracija da erase entities koji nisu attributi
                     newblock1 = new BlockReference(basePt, btrId);
                     // Erases every cloned original, the selected drawing included, so only the new
                     // reference remains.
-                    foreach (ObjectId i in ids)
+                    foreach (ObjectId i in allobjids)
                     {
                         Entity toErase = tr.GetObject(i, OpenMode.ForWrite) as Entity;
                         toErase.Erase();
