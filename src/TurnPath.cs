@@ -1672,10 +1672,10 @@ namespace NordaZo
             try
             {
                 /// točak
-                Point3d stPA = ELRILORUtility.ELRILORGeometry.mid(pt, _bPoint);
+                Point3d center = ELRILORUtility.ELRILORGeometry.mid(pt, _bPoint);
                 Point3d? inters = ELRILORUtility.ELRILORGeometry.inters2d(_ori,
-                    new Point3d(horplane, ELRILORUtility.ELRILORGeometry.polar(_ori, ELRILORUtility.ELRILORGeometry.angle(_bPoint, _ori) + Math.PI / 2, 100)), stPA,
-                    new Point3d(horplane, ELRILORUtility.ELRILORGeometry.polar(stPA, ELRILORUtility.ELRILORGeometry.angle(pt, stPA) + Math.PI / 2, 100)), false);
+                    new Point3d(horplane, ELRILORUtility.ELRILORGeometry.polar(_ori, ELRILORUtility.ELRILORGeometry.angle(_bPoint, _ori) + Math.PI / 2, 100)), center,
+                    new Point3d(horplane, ELRILORUtility.ELRILORGeometry.polar(center, ELRILORUtility.ELRILORGeometry.angle(pt, center) + Math.PI / 2, 100)), false);
                 if (inters == null)
                 {
                     inters = new Point3d(horplane,
@@ -2067,11 +2067,11 @@ namespace NordaZo
 				loc.Dispose();
 			}
 
-			PromptDistanceOptions pWb = new PromptDistanceOptions("\nUneti vrednost rastojanja od bazne tačke do fiksne osovine: ");
-			pWb.BasePoint = basePt;
-            pWb.UseBasePoint = true;
-            pWb.UseDashedLine = true;
-            PromptDoubleResult pD1Res = doc.Editor.GetDistance(pWb);
+			PromptDistanceOptions pDistOpts = new PromptDistanceOptions("\nUneti vrednost rastojanja od bazne tačke do fiksne osovine: ");
+			pDistOpts.BasePoint = basePt;
+            pDistOpts.UseBasePoint = true;
+            pDistOpts.UseDashedLine = true;
+            PromptDoubleResult pD1Res = doc.Editor.GetDistance(pDistOpts);
             if (pD1Res.Status != PromptStatus.OK)
                 return ObjectId.Null;
             
@@ -2080,8 +2080,8 @@ namespace NordaZo
             
             if(prevId==ObjectId.Null)
 			{
-            	pWb = new PromptDistanceOptions("\nUneti vrednost međuosovinskog rastojanja: ");
-            	pD1Res = doc.Editor.GetDistance(pWb);
+            	pDistOpts = new PromptDistanceOptions("\nUneti vrednost međuosovinskog rastojanja: ");
+            	pD1Res = doc.Editor.GetDistance(pDistOpts);
             	if (pD1Res.Status != PromptStatus.OK)
                 	return ObjectId.Null;
 				userwb = pD1Res.Value;
@@ -2094,8 +2094,8 @@ namespace NordaZo
             
             double userSt = pSteerResult.Value;
             
-            pWb = new PromptDistanceOptions("\nUneti širinu vozila: ");
-            pD1Res = doc.Editor.GetDistance(pWb);
+            pDistOpts = new PromptDistanceOptions("\nUneti širinu vozila: ");
+            pD1Res = doc.Editor.GetDistance(pDistOpts);
             if (pD1Res.Status != PromptStatus.OK)
                 return ObjectId.Null;
             
