@@ -37,12 +37,12 @@ namespace NordaZo
 
         private void TxtColor_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            Autodesk.AutoCAD.Windows.ColorDialog cdptr = new Autodesk.AutoCAD.Windows.ColorDialog();
-            cdptr.SetDialogTabs(Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.ACITab | Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.TrueColorTab | Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.ColorBookTab);
-            DialogResult result = cdptr.ShowDialog();
+            Autodesk.AutoCAD.Windows.ColorDialog colorDialog = new Autodesk.AutoCAD.Windows.ColorDialog();
+            colorDialog.SetDialogTabs(Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.ACITab | Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.TrueColorTab | Autodesk.AutoCAD.Windows.ColorDialog.ColorTabs.ColorBookTab);
+            DialogResult result = colorDialog.ShowDialog();
             if (result != DialogResult.OK) return;
 
-            Autodesk.AutoCAD.Colors.Color color = cdptr.Color;
+            Autodesk.AutoCAD.Colors.Color color = colorDialog.Color;
             System.Windows.Media.Color mediaColor = new System.Windows.Media.Color();
             mediaColor.A = color.ColorValue.A;
             mediaColor.R = color.ColorValue.R;
